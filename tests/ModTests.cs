@@ -10,7 +10,7 @@ using Xunit;
 
 public class ModTests : PluginTest
 {
-    private static readonly DropInMultiplayer.DropInMultiplayer dropIn = (DropInMultiplayer.DropInMultiplayer) Chainloader.PluginInfos[DropInMultiplayerFixes.PluginGUID].Instance;
+    private static DropInMultiplayer.DropInMultiplayer dropIn => (DropInMultiplayer.DropInMultiplayer) Chainloader.PluginInfos[DropInMultiplayerFixes.PluginGUID].Instance;
 
     [Fact]
     public void LateJoinersCanOpenBazaarChests()
