@@ -43,7 +43,7 @@ namespace ServerSideTweaks
             {
                 InfiniteTowerRun run = (InfiniteTowerRun) Run.instance;
                 // For example, wave 0 gives 5, and wave 10 gives 5 + 10 × 0.1 = 6.
-                self.travelSpeed = 5f + ((float)run.waveIndex * .1f);
+                self.travelSpeed = 5f + (run.waveIndex * .1f);
             }
             if (NetworkServer.active)
             {
