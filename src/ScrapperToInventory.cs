@@ -39,7 +39,7 @@ namespace ServerSideTweaks
         {
             // The queue length before the original runs. For example, if it was 2 and the original
             // adds 3, entries 2 to 4 each get this owner.
-            var newEntries = self.pickupPrintQueue.Count;
+            var firstNewEntry = self.pickupPrintQueue.Count;
             orig(self, pickupToTake);
 
             if (!NetworkServer.active)
@@ -53,7 +53,7 @@ namespace ServerSideTweaks
             var owner = interactor ? interactor.GetComponent<CharacterBody>() : null;
             var queue = owners.GetOrCreateValue(self);
 
-            for (int i = newEntries; i < self.pickupPrintQueue.Count; i++)
+            for (int i = firstNewEntry; i < self.pickupPrintQueue.Count; i++)
             {
                 queue.Enqueue(owner);
             }
