@@ -11,6 +11,9 @@ namespace ServerSideTweaks
     // that check follow the count as PlayerCountAdjustment adjusts it.
     public static class ModCompatibilityShareSuite
     {
+        // ShareSuite's own plugin guid, used to find out whether it is installed.
+        public const string PluginGUID = "com.funkfrog_sipondo.sharesuite";
+
         private static bool? _enabled;
         private static Hook isMultiplayerHook;
 
@@ -19,7 +22,7 @@ namespace ServerSideTweaks
             get
             {
                 // Cached on first read, so the plugin list is only looked up once.
-                _enabled ??= Chainloader.PluginInfos.ContainsKey("com.funkfrog_sipondo.sharesuite");
+                _enabled ??= Chainloader.PluginInfos.ContainsKey(PluginGUID);
                 return _enabled.Value;
             }
         }

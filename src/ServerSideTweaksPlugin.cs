@@ -9,7 +9,7 @@ namespace ServerSideTweaks
     [BepInDependency(BiggerBazaarFixes.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(DropInMultiplayerFixes.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.KingEnderBrine.ProperSave", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.funkfrog_sipondo.sharesuite", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCompatibilityShareSuite.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
     public class ServerSideTweaksPlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "ServerSideTweaks";
